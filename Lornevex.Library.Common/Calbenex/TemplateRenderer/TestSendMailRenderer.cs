@@ -1,0 +1,28 @@
+using System.Net;
+using Calbenex.Library.TemplateRenderer.Models.Tests;
+
+namespace Calbenex.Library.TemplateRenderer.Models.Tests
+{
+    /// <summary>
+    /// The content of the test mail.
+    /// </summary>
+    public class TestSendMailTemplateModel
+    {
+        public string AppName { get; set; } = Lornevex.Library.AutoUpdater.AutoUpdateSettings.AppName;
+    }
+}
+
+namespace Calbenex.Library.TemplateRenderer.Renderers.Tests
+{
+    /// <summary>
+    /// Renders the mail that tests the server's mail settings.
+    /// </summary>
+    public class TestSendMailRenderer
+    {
+        public string Render(TestSendMailTemplateModel model)
+        {
+            var appName = WebUtility.HtmlEncode(model.AppName);
+            return $"<html><body><h1>{appName} test email</h1><p>The mail settings of {appName} work: this message reached you.</p></body></html>";
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace Lornevex.Server.Serialization.Interface;
+
+/// <summary>
+/// A backup as the server hands it on.
+/// </summary>
+public interface IBackup
+{
+    /// <summary>
+    /// The path of the backup's local database.
+    /// </summary>
+    string DBPath { get; }
+}
+
+/// <summary>
+/// An alert as the server hands it on.
+/// </summary>
+public interface IAlert
+{
+    string Recipient { get; set; }
+    IEnumerable<string> TriggerLevels { get; set; }
+}

@@ -1,8 +1,6 @@
 using Lornevex.Library.Interface;
 using System.IO;
-using CoCoL;
 using System.Security.Cryptography;
-using Lornevex.Library.Main.Operation.Common;
 using Lornevex.Library.Utility;
 using Lornevex.Library.Logging;
 

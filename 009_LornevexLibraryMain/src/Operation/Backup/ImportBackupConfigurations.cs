@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using CoCoL;
 using Lornevex.Library.Backend;
 using Lornevex.Library.Interface;
 using Lornevex.Library.Utility;

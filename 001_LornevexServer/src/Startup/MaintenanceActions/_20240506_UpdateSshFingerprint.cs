@@ -8,7 +8,7 @@ using Lornevex.Library.Utility;
 using Calbenex.DAL;
 using Calbenex.DAL.Providers;
 using Calbenex.Interfaces.DependencyInjections;
-using CalbeNex.BusinessLayer.Entities.Backups;
+using Calbenex.BusinessLayer.Entities.Backups;
 using Uri = Lornevex.Library.Utility.Uri;
 using IServiceProvider = Calbenex.Interfaces.DependencyInjections.IServiceProvider;
 

@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 // Examples of the libraries:
 //   certificates TRUST_FOLDER [HOSTNAMES]   ensures the server's certificates, trusting the CA in a Linux trust folder
 //   backup-config SFTP_URL [NAME]           pushes a backup configuration to an SFTP target and lists those stored there
+//   setting DATA_FOLDER NAME VALUE          stores a setting in the server's database
 switch (args.FirstOrDefault())
 {
     case "certificates" when args.Length >= 2:
@@ -28,8 +29,15 @@ switch (args.FirstOrDefault())
             Console.WriteLine(config);
         return 0;
 
+    case "setting" when args.Length == 4:
+        var databaseInfo = new Lornevex.Server.Context.DatabaseInfo();
+        using (var database = new Calbenex.DAL.UnitOfWork(Path.Combine(args[1], databaseInfo.Name), databaseInfo))
+            await database.GetProvider<Calbenex.DAL.Providers.SettingProvider>().SetServerSettingAsync(
+                new Calbenex.BusinessLayer.Entities.Backups.Setting { Name = args[2], Value = args[3] });
+        return 0;
+
     default:
-        Console.Error.WriteLine("usage: certificates TRUST_FOLDER [HOSTNAMES] | backup-config SFTP_URL [NAME]");
+        Console.Error.WriteLine("usage: certificates TRUST_FOLDER [HOSTNAMES] | backup-config SFTP_URL [NAME] | setting DATA_FOLDER NAME VALUE");
         return 2;
 }
 

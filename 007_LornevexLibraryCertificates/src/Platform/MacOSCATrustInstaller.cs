@@ -38,8 +38,7 @@ public class MacOSCATrustInstaller : ICATrustInstaller
                 return TrustInstallationResult.Success;
 
             Log.WriteWarningMessage(LOGTAG, "MacOSInstallFailed", null, $"security add-trusted-cert failed ({exitCode}): {output}");
-            // Without administrator rights, the tool reports that the authorization was denied.
-            return output.Contains("authorization", StringComparison.OrdinalIgnoreCase)
+            return AuthorizationDenied(output)
                 ? TrustInstallationResult.RequiresElevation
                 : TrustInstallationResult.Failed;
         }
@@ -59,8 +58,14 @@ public class MacOSCATrustInstaller : ICATrustInstaller
             return TrustUninstallationResult.Success;
 
         Log.WriteWarningMessage(LOGTAG, "MacOSUninstallFailed", null, $"security delete-certificate failed ({exitCode}): {output}");
-        return output.Contains("authorization", StringComparison.OrdinalIgnoreCase)
+        return AuthorizationDenied(output)
             ? TrustUninstallationResult.RequiresElevation
             : TrustUninstallationResult.Failed;
     }
+
+    /// <summary>
+    /// Without administrator rights, the tool reports that the authorization was denied.
+    /// </summary>
+    private static bool AuthorizationDenied(string output)
+        => output.Contains("authorization", StringComparison.OrdinalIgnoreCase);
 }

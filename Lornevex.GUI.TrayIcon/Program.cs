@@ -14,10 +14,9 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        AppBuilder.Configure<App>()
+        return AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .StartWithClassicDesktopLifetime(args, ShutdownMode.OnExplicitShutdown);
-        return 0;
     }
 
     private sealed class App : Application

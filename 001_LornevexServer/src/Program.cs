@@ -3,6 +3,7 @@ using Calbenex.DAL.Providers;
 using Calbenex.Interfaces;
 using Calbenex.Interfaces.Database;
 using Lornevex.Library.AutoUpdater;
+using Lornevex.Library.Logging;
 using Lornevex.Server.Context;
 using Lornevex.Server.Notifiers;
 using Lornevex.Server.Startup.MaintenanceActions;
@@ -33,6 +34,8 @@ public static class Program
     public static Database.Connection DataConnection = null!;
 
     internal static ApplicationContext ApplicationContext = null!;
+
+    private static readonly string LOGTAG = Log.LogTagFromType(typeof(Program));
 
     public static int Main(string[] args)
     {
@@ -69,9 +72,17 @@ public static class Program
         ApplicationContext = new ApplicationContext(settings, services.Build());
         DataConnection = new Database.Connection(unitOfWork);
 
-        await new MaintenanceActionExecutor(settings,
-            [new _20240506_UpdateSshFingerprint(ApplicationContext.ServiceProvider)],
-            unitOfWork.GetProvider<MaintenanceActionProvider>()).ExecuteAsync();
+        try
+        {
+            await new MaintenanceActionExecutor(settings,
+                [new _20240506_UpdateSshFingerprint(ApplicationContext.ServiceProvider)],
+                unitOfWork.GetProvider<MaintenanceActionProvider>()).ExecuteAsync();
+        }
+        catch (Exception ex)
+        {
+            // The executor has recorded the action as failed; it is run again at the next start.
+            Log.WriteErrorMessage(LOGTAG, "MaintenanceActionFailed", ex, $"A maintenance action failed: {ex.Message}");
+        }
 
         var app = WebServer.HttpServer.Create(port);
         await app.StartAsync();

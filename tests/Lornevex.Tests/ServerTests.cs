@@ -171,12 +171,19 @@ public sealed class ServerTests(SshdFixture sshd) : IDisposable
     }
 
     [Fact]
-    public async Task StartedServerSendsTheTestMail()
+    public async Task StartedServerSendsTheTestMailAfterAFailedMaintenanceAction()
     {
+        using (var before = new UnitOfWork(Path.Combine(_dataFolder, new DatabaseInfo().Name), new DatabaseInfo()))
+        {
+            await before.GetProvider<BackupProvider>().CreateAsync(new Backup { TargetURL = "smb://nas/share", DBPath = "/d.sqlite" });
+        }
         var port = SshdFixture.FreePort();
         var app = await Program.StartAsync([$"--server-datafolder={_dataFolder}", $"--webservice-port={port}"]);
         try
         {
+            var maintenance = await Program.ApplicationContext.ServiceProvider.Get<IUnitOfWork>().GetProvider<MaintenanceActionProvider>().GetAsync();
+            Assert.Equal(("Failed", "No backend serves the scheme \"smb\""), maintenance.Select(m => (m.Status, m.ErrorMessage)).Single());
+
             using var http = new HttpClient { BaseAddress = new System.Uri($"http://127.0.0.1:{port}") };
             var request = new StringContent("""{"Recipients":["ann@example.org","bob@example.org"]}""", Encoding.UTF8, "application/json");
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, (await http.PostAsync("/api/v1/test/sendMail", request)).StatusCode);

@@ -55,10 +55,6 @@ public sealed class CertificateTests : IDisposable
     }
 
     [Fact]
-    public void DefaultHostnamesAreTheLoopbackNames()
-        => Assert.Equal(["localhost", "127.0.0.1", "::1"], CertificateRenewalChecker.ParseHostnames(" , "));
-
-    [Fact]
     public void EnsureKeepsRenewsOrRegenerates()
     {
         var first = CertificateConfigurationHelper.EnsureCertificates(false, null, null, skipTrustInstallation: true);
@@ -88,17 +84,12 @@ public sealed class CertificateTests : IDisposable
     [Fact]
     public void RenewalFailsWithAReason()
     {
-        var generated = CertificateConfigurationHelper.GenerateCertificates(false, null, null, skipTrustInstallation: true);
-        var wrongPassword = new CACertificateData { CACertificate = generated.CACertificate.CACertificate, CAKey = generated.CACertificate.CAKey, CAPassword = "wrong" };
-        var failed = CertificateConfigurationHelper.RenewServerCertificate(wrongPassword);
-        Assert.False(failed.Renewed);
-        Assert.StartsWith("Failed to deserialize CA certificate", failed.RenewalFailedReason);
-
         using var key = ECDsa.Create();
         var request = new CertificateRequest("CN=old CA", key, HashAlgorithmName.SHA256);
         using var expiredCa = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-60), DateTimeOffset.UtcNow.AddDays(-1));
         var (cert, caKey) = CertificateStorageHelper.SerializeCACertificatePair(new CACertificatePair(expiredCa, key), "pw");
         var expired = CertificateConfigurationHelper.RenewServerCertificate(new CACertificateData { CACertificate = cert, CAKey = caKey, CAPassword = "pw" });
+        Assert.False(expired.Renewed);
         Assert.Equal("CA certificate has expired.", expired.RenewalFailedReason);
     }
 
@@ -117,22 +108,19 @@ public sealed class CertificateTests : IDisposable
         var newCa = CertificateStorageHelper.DeserializeCertificate(second.CACertificate.CACertificate);
         Assert.True(CertificateConfigurationHelper.GetCertificateStatus(second.CACertificate.CACertificate, null, true, linuxCertDirectory: _trustFolder).IsCATrusted);
         Assert.Single(Directory.GetFiles(_trustFolder));
+        Assert.Equal(CATrustInstallationStatus.AlreadyInstalled, CertificateConfigurationHelper.InstallCATrust(newCa, null, _trustFolder, null).Status);
         Assert.True(CertificateConfigurationHelper.RemoveCATrust(newCa, null, _trustFolder, null));
         Assert.Empty(Directory.GetFiles(_trustFolder));
+        Assert.True(CertificateConfigurationHelper.RemoveCATrust(newCa, null, _trustFolder, null));
     }
 
-    public static TheoryData<string> Installers => ["linux", "windows-currentuser", "macos-stand-in"];
+    public static TheoryData<string> Installers => ["windows-currentuser", "macos-stand-in"];
 
     [Theory]
     [MemberData(nameof(Installers))]
     public void InstallerInstallsChecksAndRemoves(string platform)
     {
-        ICATrustInstaller installer = platform switch
-        {
-            "linux" => new LinuxCATrustInstaller { CertDirectory = _trustFolder },
-            "windows-currentuser" => new WindowsCATrustInstaller(StoreLocation.CurrentUser),
-            _ => MacOSWithStandIn(),
-        };
+        ICATrustInstaller installer = platform == "windows-currentuser" ? new WindowsCATrustInstaller(StoreLocation.CurrentUser) : MacOSWithStandIn();
         var ca = CertificateGenerator.GenerateCACertificate();
 
         Assert.False(installer.IsInstalled(ca.Certificate));

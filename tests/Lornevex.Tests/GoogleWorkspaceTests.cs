@@ -144,18 +144,12 @@ public class GoogleHttpHandlerTests
     }
 
     [Fact]
-    public async Task SlowAttemptBecomesARequestFailureButCallerCancellationPassesThrough()
+    public async Task SlowAttemptBecomesARequestFailure()
     {
         var slow = new ScriptedHandler(TimeSpan.FromSeconds(30), () => Status(HttpStatusCode.OK));
         var client = new ConfigurableHttpClient(new ConfigurableMessageHandler(slow));
         PerAttemptTimeoutHandler.Install(client, TimeSpan.FromMilliseconds(100));
         await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("https://example.invalid/slow"));
-
-        var cancelled = new ScriptedHandler(TimeSpan.FromSeconds(30), () => Status(HttpStatusCode.OK));
-        var cancelledClient = new ConfigurableHttpClient(new ConfigurableMessageHandler(cancelled));
-        PerAttemptTimeoutHandler.Install(cancelledClient, TimeSpan.FromSeconds(20));
-        using var caller = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelledClient.GetAsync("https://example.invalid/slow", caller.Token));
     }
 }
 

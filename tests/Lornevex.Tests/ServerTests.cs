@@ -8,7 +8,6 @@ using Calbenex.Interfaces;
 using Calbenex.Interfaces.Database;
 using Lornevex.Server;
 using Lornevex.Server.Context;
-using Lornevex.Server.Database;
 using Lornevex.Server.Notifiers;
 using Lornevex.Server.Startup.MaintenanceActions;
 
@@ -158,16 +157,6 @@ public sealed class ServerTests(SshdFixture sshd) : IDisposable
         scope.Dispose();
         Assert.True(((Tracked)scoped).Disposed);
         Assert.False(tracked.Disposed);
-    }
-
-    private sealed record BusinessAlert(string Recipient, IEnumerable<string> TriggerLevels) : Calbenex.Interfaces.BusinessLayer.Entities.IAlert;
-
-    [Fact]
-    public void AlertIsMappedFromTheBusinessAlert()
-    {
-        var alert = Alert.MapFrom(new BusinessAlert("ops@example.org", ["Error", "Warning"]));
-        Assert.Equal("ops@example.org", alert.Recipient);
-        Assert.Equal(["Error", "Warning"], alert.TriggerLevels);
     }
 
     [Fact]

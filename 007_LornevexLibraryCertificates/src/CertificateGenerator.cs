@@ -5,12 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 namespace Lornevex.Library.Certificates;
 
 /// <summary>
-/// The private key is kept as a separate ECDsa object, and each owner disposes it on its own.
-/// </summary>
-public record CACertificatePair(X509Certificate2 Certificate, ECDsa PrivateKey);
-public record ServerCertificatePair(X509Certificate2 Certificate, ECDsa PrivateKey);
-
-/// <summary>
 /// Generates the CA and the server certificate that it signs.
 /// </summary>
 public static class CertificateGenerator
@@ -26,6 +20,7 @@ public static class CertificateGenerator
     /// <summary>
     /// Generates a self-signed CA with a new ECDsa key, allowed only to sign certificates.
     /// </summary>
+    /// <returns>The CA certificate and its private key.</returns>
     public static CACertificatePair GenerateCACertificate()
     {
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -44,6 +39,10 @@ public static class CertificateGenerator
     /// Generates a server certificate signed by the CA, for server authentication, with each hostname in
     /// its subject alternative name: as an IP address where it is one, else as a DNS name.
     /// </summary>
+    /// <param name="caCert">The CA certificate that signs it.</param>
+    /// <param name="caKey">The CA's private key.</param>
+    /// <param name="hostnames">The hostnames and IP addresses of the server.</param>
+    /// <returns>The server certificate and its private key.</returns>
     public static ServerCertificatePair GenerateServerCertificate(X509Certificate2 caCert, ECDsa caKey, IEnumerable<string> hostnames)
     {
         var names = hostnames.ToList();
@@ -54,9 +53,13 @@ public static class CertificateGenerator
         foreach (var name in names)
         {
             if (System.Net.IPAddress.TryParse(name, out var address))
+            {
                 san.AddIpAddress(address);
+            }
             else
+            {
                 san.AddDnsName(name);
+            }
         }
         request.CertificateExtensions.Add(san.Build());
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
@@ -77,6 +80,10 @@ public static class CertificateGenerator
     /// <summary>
     /// Bundles the server certificate with its key, and the CA, into a password-protected PFX.
     /// </summary>
+    /// <param name="serverPair">The server certificate and its key.</param>
+    /// <param name="caPair">The CA that signed it.</param>
+    /// <param name="password">The password of the bundle.</param>
+    /// <returns>The PFX bundle.</returns>
     public static byte[] CreatePfxBundle(ServerCertificatePair serverPair, CACertificatePair caPair, string password)
     {
         using var serverWithKey = serverPair.Certificate.CopyWithPrivateKey(serverPair.PrivateKey);

@@ -1,4 +1,3 @@
-using Lornevex.Server.WebServer.RESTMethods;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;

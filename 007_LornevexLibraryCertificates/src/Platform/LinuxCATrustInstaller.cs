@@ -24,6 +24,7 @@ public class LinuxCATrustInstaller : ICATrustInstaller
     private string CertPath(X509Certificate2 caCert)
         => Path.Combine(CertDirectory, $"{AutoUpdateSettings.AppName.ToLowerInvariant()}-{caCert.Thumbprint}.crt");
 
+    /// <inheritdoc/>
     public bool IsInstalled(X509Certificate2 caCert) => FindInstalled(caCert).Count > 0;
 
     /// <summary>
@@ -32,7 +33,9 @@ public class LinuxCATrustInstaller : ICATrustInstaller
     private List<string> FindInstalled(X509Certificate2 caCert)
     {
         if (!Directory.Exists(CertDirectory))
+        {
             return [];
+        }
 
         var found = new List<string>();
         foreach (var file in Directory.EnumerateFiles(CertDirectory, "*.crt"))
@@ -41,7 +44,9 @@ public class LinuxCATrustInstaller : ICATrustInstaller
             {
                 using var cert = X509CertificateLoader.LoadCertificateFromFile(file);
                 if (string.Equals(cert.Thumbprint, caCert.Thumbprint, StringComparison.OrdinalIgnoreCase))
+                {
                     found.Add(file);
+                }
             }
             catch (Exception ex)
             {
@@ -51,10 +56,13 @@ public class LinuxCATrustInstaller : ICATrustInstaller
         return found;
     }
 
+    /// <inheritdoc/>
     public TrustInstallationResult Install(X509Certificate2 caCert)
     {
         if (IsInstalled(caCert))
+        {
             return TrustInstallationResult.AlreadyInstalled;
+        }
 
         try
         {
@@ -76,6 +84,7 @@ public class LinuxCATrustInstaller : ICATrustInstaller
         return RefreshBundle() ? TrustInstallationResult.Success : TrustInstallationResult.Failed;
     }
 
+    /// <inheritdoc/>
     public TrustUninstallationResult Uninstall(X509Certificate2 caCert)
     {
         var files = FindInstalled(caCert);
@@ -110,7 +119,9 @@ public class LinuxCATrustInstaller : ICATrustInstaller
     {
         var (exitCode, output) = CommandRunner.Run("update-ca-certificates");
         if (exitCode == 0)
+        {
             return true;
+        }
 
         Log.WriteWarningMessage(LOGTAG, "LinuxRefreshFailed", null, $"update-ca-certificates failed ({exitCode}): {output}");
         return false;

@@ -16,6 +16,7 @@ public class MacOSCATrustInstaller : ICATrustInstaller
     /// </summary>
     public string KeychainPath { get; set; } = "/Library/Keychains/System.keychain";
 
+    /// <inheritdoc/>
     public bool IsInstalled(X509Certificate2 caCert)
     {
         // Lists the SHA-1 hash of every certificate in the keychain, which is the thumbprint.
@@ -23,10 +24,13 @@ public class MacOSCATrustInstaller : ICATrustInstaller
         return exitCode == 0 && output.Contains($"SHA-1 hash: {caCert.Thumbprint}", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <inheritdoc/>
     public TrustInstallationResult Install(X509Certificate2 caCert)
     {
         if (IsInstalled(caCert))
+        {
             return TrustInstallationResult.AlreadyInstalled;
+        }
 
         Log.WriteInformationMessage(LOGTAG, "MacOSInstalling", $"Installing CA certificate '{caCert.Subject}' to {KeychainPath}...");
         var file = Path.Combine(Path.GetTempPath(), $"{caCert.Thumbprint}.pem");
@@ -35,7 +39,9 @@ public class MacOSCATrustInstaller : ICATrustInstaller
             File.WriteAllText(file, caCert.ExportCertificatePem() + "\n");
             var (exitCode, output) = CommandRunner.Run("security", "add-trusted-cert", "-d", "-r", "trustRoot", "-k", KeychainPath, file);
             if (exitCode == 0)
+            {
                 return TrustInstallationResult.Success;
+            }
 
             Log.WriteWarningMessage(LOGTAG, "MacOSInstallFailed", null, $"security add-trusted-cert failed ({exitCode}): {output}");
             return AuthorizationDenied(output)
@@ -48,14 +54,19 @@ public class MacOSCATrustInstaller : ICATrustInstaller
         }
     }
 
+    /// <inheritdoc/>
     public TrustUninstallationResult Uninstall(X509Certificate2 caCert)
     {
         if (!IsInstalled(caCert))
+        {
             return TrustUninstallationResult.NotFound;
+        }
 
         var (exitCode, output) = CommandRunner.Run("security", "delete-certificate", "-Z", caCert.Thumbprint, KeychainPath);
         if (exitCode == 0)
+        {
             return TrustUninstallationResult.Success;
+        }
 
         Log.WriteWarningMessage(LOGTAG, "MacOSUninstallFailed", null, $"security delete-certificate failed ({exitCode}): {output}");
         return AuthorizationDenied(output)

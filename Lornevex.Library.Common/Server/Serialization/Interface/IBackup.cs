@@ -10,12 +10,3 @@ public interface IBackup
     /// </summary>
     string DBPath { get; }
 }
-
-/// <summary>
-/// An alert as the server hands it on.
-/// </summary>
-public interface IAlert
-{
-    string Recipient { get; set; }
-    IEnumerable<string> TriggerLevels { get; set; }
-}

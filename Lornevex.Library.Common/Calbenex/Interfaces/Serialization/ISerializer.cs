@@ -1,0 +1,6 @@
+namespace Calbenex.Interfaces.Serialization;
+
+public interface ISerializer<T>
+{
+    string Serialize(T value);
+}

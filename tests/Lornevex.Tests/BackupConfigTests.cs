@@ -1,5 +1,6 @@
 using Calbenex.Interfaces.BusinessLayer.Entities.Backups;
 using Calbenex.Interfaces.Serialization;
+using Lornevex.Library.Interface;
 using Lornevex.Library.Main.Operation.Backup;
 using Lornevex.Library.Main.Operation.Backup.Configs;
 using Newtonsoft.Json;
@@ -19,7 +20,7 @@ public class BackupConfigTests(SshdFixture sshd)
     private string Target(string name)
     {
         Directory.CreateDirectory(Path.Combine(sshd.Root, name));
-        return sshd.Url($"{name}/backups");
+        return sshd.Url($"{name}/backups", sshd.Fingerprint);
     }
 
     [Fact]
@@ -50,12 +51,16 @@ public class BackupConfigTests(SshdFixture sshd)
     }
 
     [Fact]
-    public async Task WrongFingerprintInTheUrlFails()
+    public async Task WrongOrUnknownHostKeyFailsWithTheServersKey()
     {
         Directory.CreateDirectory(Path.Combine(sshd.Root, "wrong"));
         var target = sshd.Url("wrong/backups", "SHA256:AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA");
+        var unknown = sshd.Url("wrong/backups");
 
-        await Assert.ThrowsAnyAsync<Exception>(() => new PushBackupConfig(target, new Serializer()).UploadAsync(new ExportBackup(new Backup("/data/W.sqlite"), "W")));
+        await Assert.ThrowsAsync<HostKeyException>(() => new PushBackupConfig(target, new Serializer()).UploadAsync(new ExportBackup(new Backup("/data/W.sqlite"), "W")));
+        var error = await Assert.ThrowsAsync<HostKeyException>(() => new PushBackupConfig(unknown, new Serializer()).UploadAsync(new ExportBackup(new Backup("/data/W.sqlite"), "W")));
+        Assert.Equal(sshd.Fingerprint, error.ReportedHostKey);
+        await Assert.ThrowsAsync<HostKeyException>(() => new ImportBackupConfigurations(unknown).RetrieveAsync());
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(sshd.Root, "wrong")));
     }
 }

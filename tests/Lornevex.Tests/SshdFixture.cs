@@ -86,7 +86,7 @@ public sealed class SshdFixture : IDisposable
 
     public void Dispose()
     {
-        // The sessions that the clients left open end with the server.
+        // A session still open ends with the server.
         _sshd.Kill(entireProcessTree: true);
         _sshd.WaitForExit();
         Directory.Delete(Root, true);

@@ -45,12 +45,12 @@ namespace Lornevex.Library.Main.Operation.Backup
                 conn.Test();
                 return conn;
             }
-            catch (HostKeyException e)
+            catch
             {
-                if (string.IsNullOrWhiteSpace(e.ReportedHostKey))
-                    throw;
-                _options.Add("ssh-fingerprint", e.ReportedHostKey);
-                return Connect();
+                // A host key that "ssh-fingerprint" does not name is not trusted: the HostKeyException,
+                // with the server's key, goes to the caller.
+                conn.Dispose();
+                throw;
             }
         }
 
@@ -58,7 +58,7 @@ namespace Lornevex.Library.Main.Operation.Backup
         {
             var configs = new List<string>();
 
-            var connection = Connect();
+            using var connection = Connect();
             var remoteFolderEntries = connection.List().ToList();
 
             foreach (var config in remoteFolderEntries.Where(e => !e.IsFolder))

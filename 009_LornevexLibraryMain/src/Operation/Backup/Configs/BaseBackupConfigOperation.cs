@@ -39,12 +39,12 @@ namespace Lornevex.Library.Main.Operation.Backup.Configs
                 conn.Test();
                 return conn;
             }
-            catch (HostKeyException e)
+            catch
             {
-                if (string.IsNullOrWhiteSpace(e.ReportedHostKey))
-                    throw;
-                options.Add("ssh-fingerprint", e.ReportedHostKey);
-                return Connect();
+                // A host key that "ssh-fingerprint" does not name is not trusted: the HostKeyException,
+                // with the server's key, goes to the caller.
+                conn.Dispose();
+                throw;
             }
         }
 

@@ -13,7 +13,7 @@ namespace Lornevex.Library.Main.Operation.Backup.Configs
 
         public Task DeleteAsync(IBackup backup)
         {
-            var connection = Connect();
+            using var connection = Connect();
             var filename = GetConfigFilename(backup);
 
             if (connection.List().Where(e => !e.IsFolder)

@@ -18,7 +18,7 @@ namespace Lornevex.Library.Main.Operation.Backup.Configs
 
         public async Task UploadAsync(IImportExportBackup exportBackup)
         {
-            var connection = Connect();
+            using var connection = Connect();
             var filename = GetConfigFilename(exportBackup.Backup);
             var jsonData = _serializer.Serialize(exportBackup);
             using (var stream = new MemoryStream())

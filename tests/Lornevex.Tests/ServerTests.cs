@@ -88,23 +88,33 @@ public sealed class ServerTests(SshdFixture sshd) : IDisposable
 
         await settings.SetServerSettingAsync(new Setting { Name = "--ssh-keyfile", Value = sshd.KeyFile });
         await settings.SetServerSettingAsync(new Setting { Name = "default-backup-targeturl", Value = Url("default", wrong) });
+        var offline = $"ssh://127.0.0.1:{SshdFixture.FreePort()}/offline?auth-username={sshd.User}&ssh-fingerprint={Uri.EscapeDataString(wrong)}";
         var stale = new Backup { TargetURL = Url("stale", wrong), DBPath = "/data/stale.sqlite" };
         var current = new Backup { TargetURL = Url("current", sshd.Fingerprint), DBPath = "/data/current.sqlite" };
+        await backups.CreateAsync(new Backup { TargetURL = offline, DBPath = "/data/offline.sqlite" });
         await backups.CreateAsync(stale);
         await backups.CreateAsync(current);
 
         var services = new ServiceCollection();
         services.Register<IUnitOfWork, UnitOfWork>(db);
-        await new _20240506_UpdateSshFingerprint(services.Build()).RunAsync();
+        // An unreachable target fails the action, after the others are checked.
+        await Assert.ThrowsAnyAsync<Exception>(() => new _20240506_UpdateSshFingerprint(services.Build()).RunAsync());
 
         var right = Uri.EscapeDataString(sshd.Fingerprint);
         Assert.Equal($"ssh://127.0.0.1:{sshd.Port}/{sshd.Root}/fingerprint/default?auth-username={sshd.User}&ssh-fingerprint={right}",
             await settings.GetServerSettingAsync("default-backup-targeturl"));
         var stored = (await backups.GetAsync()).ToList();
-        Assert.EndsWith($"/fingerprint/stale?auth-username={sshd.User}&ssh-fingerprint={right}", stored[0].TargetURL);
-        Assert.Equal(current.TargetURL, stored[1].TargetURL);
+        Assert.Equal(offline, stored[0].TargetURL);
+        Assert.EndsWith($"/fingerprint/stale?auth-username={sshd.User}&ssh-fingerprint={right}", stored[1].TargetURL);
+        Assert.Equal(current.TargetURL, stored[2].TargetURL);
         // A missing target folder is created on the way.
         Assert.True(Directory.Exists(Path.Combine(sshd.Root, "fingerprint", "current")));
+
+        // An unreachable default target does not keep the backups from being checked.
+        await settings.SetServerSettingAsync(new Setting { Name = "default-backup-targeturl", Value = offline });
+        await backups.CreateAsync(new Backup { TargetURL = Url("later", wrong), DBPath = "/data/later.sqlite" });
+        await Assert.ThrowsAnyAsync<Exception>(() => new _20240506_UpdateSshFingerprint(services.Build()).RunAsync());
+        Assert.EndsWith($"/fingerprint/later?auth-username={sshd.User}&ssh-fingerprint={right}", (await backups.GetAsync()).Last().TargetURL);
     }
 
     [Fact]

@@ -32,8 +32,15 @@ internal class _20240506_UpdateSshFingerprint: IMaintenanceAction
     
     public async Task RunAsync()
     {
-        await FixDefaultTargetUrl();
-        await FixBackupTargetUrl();
+        // A default target that cannot be reached does not keep the backups' targets from being checked.
+        try
+        {
+            await FixDefaultTargetUrl();
+        }
+        finally
+        {
+            await FixBackupTargetUrl();
+        }
     }
     
     private async Task Connect(string targetUrl)
@@ -92,6 +99,7 @@ internal class _20240506_UpdateSshFingerprint: IMaintenanceAction
     private async Task FixBackupTargetUrl()
     {
         var backups = await _backupProvider.GetAsync();
+        Exception? unreachable = null;
         foreach (var backup in backups)
         {
             try
@@ -105,6 +113,14 @@ internal class _20240506_UpdateSshFingerprint: IMaintenanceAction
                 backup.TargetURL = newUri;
                 await _backupProvider.UpdateAsync(backup);
             }
+            catch (Exception ex)
+            {
+                // A target that cannot be reached is checked again at the next start, as the action
+                // then fails; the other backups are checked first.
+                unreachable ??= ex;
+            }
         }
+        if (unreachable != null)
+            throw unreachable;
     }
 }

@@ -87,11 +87,12 @@ internal sealed record OrgUnitNode(string Id, string Name, string OrgUnitPath)
 
         // Parents are linked in a second pass so every node exists before lookup; in one pass, a
         // child listed before its parent would be attached too high.
+        var linked = new HashSet<OrgUnitNode>(ReferenceEqualityComparer.Instance);
         foreach (var ou in orderedUnits)
         {
             // The root is skipped so a unit whose path is "/" is never added as a child of itself,
-            // which would make the tree cyclic.
-            if (!byPath.TryGetValue(ou.OrgUnitPath!, out var node) || ReferenceEquals(node, root))
+            // which would make the tree cyclic; a node is linked once, by the first unit of its path.
+            if (!byPath.TryGetValue(ou.OrgUnitPath!, out var node) || ReferenceEquals(node, root) || !linked.Add(node))
             {
                 continue;
             }

@@ -44,14 +44,14 @@ internal sealed class PerAttemptTimeoutHandler : DelegatingHandler
     public static void Install(ConfigurableHttpClient httpClient, TimeSpan timeout)
     {
         // The client itself must not time out; the per-attempt handler does that.
-        ((HttpClient)httpClient).Timeout = Timeout.InfiniteTimeSpan;
+        httpClient.Timeout = Timeout.InfiniteTimeSpan;
 
-        // The client's top handler must be a DelegatingHandler; inserting beneath it means every
+        // The client's top handler is a DelegatingHandler; inserting beneath it means every
         // retry it sends passes through this handler.
-        var innerHandler = ((DelegatingHandler)httpClient.MessageHandler).InnerHandler
+        var innerHandler = httpClient.MessageHandler.InnerHandler
             ?? throw new InvalidOperationException("The service client has no handler to send its requests through");
 
-        ((DelegatingHandler)httpClient.MessageHandler).InnerHandler = new PerAttemptTimeoutHandler(innerHandler, timeout);
+        httpClient.MessageHandler.InnerHandler = new PerAttemptTimeoutHandler(innerHandler, timeout);
     }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)

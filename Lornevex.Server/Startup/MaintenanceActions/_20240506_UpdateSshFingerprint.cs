@@ -72,8 +72,7 @@ internal class _20240506_UpdateSshFingerprint: IMaintenanceAction
         queryParams["ssh-fingerprint"] = hex.ReportedHostKey;
 
         var query = Uri.BuildUriQuery(queryParams, "&");
-        var newUri = new Uri(uri.Scheme, uri.Host, uri.Path, query, null, null, uri.Port);
-        return newUri.ToString();
+        return new Uri(uri.Scheme, uri.Host, uri.Path, query, null, null, uri.Port).ToString();
     }
 
     private async Task FixDefaultTargetUrl()

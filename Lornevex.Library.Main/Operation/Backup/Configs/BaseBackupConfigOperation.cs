@@ -51,15 +51,13 @@ namespace Lornevex.Library.Main.Operation.Backup.Configs
         protected string GetConfigFilename(IBackup backup)
         {
             var dbName = Path.GetFileNameWithoutExtension(backup.DBPath);
-            var filename = $"calbenex-{dbName}.json";
-            return filename;
+            return $"calbenex-{dbName}.json";
         }
 
         protected string GetConfigFilename(Calbenex.Interfaces.BusinessLayer.Entities.IBackup backup)
         {
             var dbName = Path.GetFileNameWithoutExtension(backup.DBPath);
-            var filename = $"calbenex-{dbName}.json";
-            return filename;
+            return $"calbenex-{dbName}.json";
         }
     }
 }

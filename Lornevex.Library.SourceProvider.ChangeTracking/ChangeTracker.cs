@@ -331,11 +331,11 @@ public sealed class ChangeTracker
                 {
                     // Only the first NAMED_FAILED_ITEMS paths are named. With 8 failed items, the
                     // warning names 5 and appends "and 3 more".
-                    var dialogItems = string.Join(", ", failedItems.Take(NAMED_FAILED_ITEMS));
+                    var namedItems = string.Join(", ", failedItems.Take(NAMED_FAILED_ITEMS));
                     if (failedItems.Count > NAMED_FAILED_ITEMS)
-                        dialogItems += $" and {failedItems.Count - NAMED_FAILED_ITEMS} more";
+                        namedItems += $" and {failedItems.Count - NAMED_FAILED_ITEMS} more";
 
-                    Log.WriteWarningMessage(LOGTAG, "ChangeTrackingItemsGivenUp", null, "The same {0} item(s) below \"{1}\" could not be read in {2} consecutive backups, so its change tracking state is advanced past them; they are backed up again when they change: {3}", failedItems.Count, key, runs, dialogItems);
+                    Log.WriteWarningMessage(LOGTAG, "ChangeTrackingItemsGivenUp", null, "The same {0} item(s) below \"{1}\" could not be read in {2} consecutive backups, so its change tracking state is advanced past them; they are backed up again when they change: {3}", failedItems.Count, key, runs, namedItems);
                     // Giving up advances the key to its current value and skips the failed-item
                     // and failure-count entries, so both streaks end here.
                     exported[key] = valueFactory();
